@@ -152,7 +152,7 @@ namespace DataImporter
                 //Make sure directories exist
                 for (int i = 0; i < 3; i++)
                 {
-                    string tmpRestore = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_db_thumbnail_path"), dirs[i]);
+                    string tmpRestore = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[i]);
                     if (!Directory.Exists(tmpRestore))
                     {
                         try
@@ -168,9 +168,9 @@ namespace DataImporter
                 }
 
                 //Find valid file name
-                string dir40 = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_db_thumbnail_path"), dirs[0]);
-                string dir100 = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_db_thumbnail_path"), dirs[1]);
-                string dirImg = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_db_thumbnail_path"), dirs[2]);
+                string dir40 = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[0]);
+                string dir100 = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[1]);
+                string dirImg = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[2]);
 
                 // The name must be free in all three folders so that the three sizes share one
                 // name. If "a.png" exists in any of them, "a_1.png", "a_2.png" and so on are tried
@@ -192,7 +192,7 @@ namespace DataImporter
                 {
                     try
                     {
-                        string tmpSave = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_db_thumbnail_path"), dirs[i]);
+                        string tmpSave = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[i]);
                         string targetFile = Path.Combine(tmpSave, assembledName);
                         // _imgName comes from the imported data. A name such as "..\x" resolves
                         // outside the size folder and is refused.

@@ -64,19 +64,19 @@ namespace DataImporter
         public bool TestPreReq()
         {
             bool boolTmp = true;
-            if (String.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_csv_rule_file").Trim(' ', '\t', '\r', '\n')) || !File.Exists(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_csv_rule_file").Trim(' ', '\t', '\r', '\n')))
+            if (String.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_csv_rule_file").Trim(' ', '\t', '\r', '\n')) || !File.Exists(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_csv_rule_file").Trim(' ', '\t', '\r', '\n')))
             {
-                sharedMethods.Logger("ERROR: ConfigOption \"drabevo_dataimporter_csv_rule_file\" does not exist or is defined wrong");
+                sharedMethods.Logger("ERROR: ConfigOption \"gtl_dataimporter_csv_rule_file\" does not exist or is defined wrong");
                 boolTmp = false;
             }
-            if (String.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_csv_header_bool")))
+            if (String.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_csv_header_bool")))
             {
-                sharedMethods.Logger("ERROR: ConfigOption \"drabevo_dataimporter_csv_header_bool\" is not defined");
+                sharedMethods.Logger("ERROR: ConfigOption \"gtl_dataimporter_csv_header_bool\" is not defined");
                 boolTmp = false;
             }
-            if (String.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_csv_separator_char")))
+            if (String.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_csv_separator_char")))
             {
-                sharedMethods.Logger("ERROR: ConfigOption \"drabevo_dataimporter_csv_separator_char\" is not defined");
+                sharedMethods.Logger("ERROR: ConfigOption \"gtl_dataimporter_csv_separator_char\" is not defined");
                 boolTmp = false;
             }
             return boolTmp;
@@ -92,7 +92,7 @@ namespace DataImporter
 
             try
             {
-                var lines = File.ReadLines(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_csv_rule_file"));
+                var lines = File.ReadLines(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_csv_rule_file"));
                 foreach (var line in lines)                     //detect TemplateRules
                 {
                     string[] keyVal = line.Split('=');
@@ -111,7 +111,7 @@ namespace DataImporter
                 // Without a header, the values must already be integer positions, so they are
                 // checked here. With a header they are column names, checked per file after
                 // HeaderTransform.
-                if (!CfgParser.GetInstance().GetConfigoptionAsBool("drabevo_dataimporter_csv_header_bool"))
+                if (!CfgParser.GetInstance().GetConfigoptionAsBool("gtl_dataimporter_csv_header_bool"))
             {
                     return MinPositionsTemplate(csvStartTemplate);
                 }
@@ -131,14 +131,14 @@ namespace DataImporter
             try
             {
                 // A bad sleeptime value is only logged; the import still goes ahead.
-                Thread.Sleep(CfgParser.GetInstance().GetConfigoptionAsInt("drabevo_dataimporter_sleeptime_int"));
+                Thread.Sleep(CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_sleeptime_int"));
             }
             catch (Exception ex)
             {
                 sharedMethods.Logger("ERROR: Badly set sleeptime\r\n" + ex + "\r\nPlease check if your data has been imported properly");
             }
             // GetFiles lists only the top level of the polling folder.
-            foreach (string file in Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_polling_dir"), "*.csv"))
+            foreach (string file in Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "*.csv"))
             {
                 CsvFilePathList.Add(file);
             }
@@ -177,7 +177,7 @@ namespace DataImporter
                     // A line is used if it holds the separator, or if the template has fewer than
                     // two keys, because a single column needs no separator. With two or more keys,
                     // an empty line fails here and the file is moved to the error folder.
-                    if (CsvFileLineList[j2].Contains(CfgParser.GetInstance().GetConfigoptionsAsChar("drabevo_dataimporter_csv_separator_char")) || csvStartTemplate.Keys.Count < 2)     //Check if line is empty or has enough
+                    if (CsvFileLineList[j2].Contains(CfgParser.GetInstance().GetConfigoptionsAsChar("gtl_dataimporter_csv_separator_char")) || csvStartTemplate.Keys.Count < 2)     //Check if line is empty or has enough
                     {
                         
 
@@ -190,7 +190,7 @@ namespace DataImporter
                             catch (Exception ex)                                              //stop parsing file, if line has wrong amount of textqualifieres
                             {
                                 sharedMethods.Logger(ex + "\\r\\nin this line:\r\n" + CsvFileLineList[j2] + "\\r\\nof current file:\r\n" + CsvFilePathList[i]);
-                                sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_error_dir"));
+                                sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_error_dir"));
                                 // After FileClear, RawObjectDicList is empty, so nothing from this
                                 // file reaches GenerateObject.
                                 FileClear();                                                          //this will always clear after the first line. If we continue with this file, it would be all screwed up.
@@ -199,7 +199,7 @@ namespace DataImporter
 
                         // The first line of a file only builds the template and is never imported.
                         // continue skips the atom clearing and the progress report.
-                        if (CfgParser.GetInstance().GetConfigoptionAsBool("drabevo_dataimporter_csv_header_bool") && j2 == 0)       //headerline transformation, also if templateimport fails
+                        if (CfgParser.GetInstance().GetConfigoptionAsBool("gtl_dataimporter_csv_header_bool") && j2 == 0)       //headerline transformation, also if templateimport fails
                         {
                             // A template key whose name is not in the header keeps that name as
                             // its value. MinPositionsTemplate cannot parse it, so the file is
@@ -208,7 +208,7 @@ namespace DataImporter
                             if (!MinPositionsTemplate(csvWorkTemplate))
                             {
                                 sharedMethods.Logger("ERROR: Headerline\r\n" + CsvFileLineList[j2] + "\\r\\nin file\r\n" + CsvFilePathList[i] + "\\r\\ndoes not fit into the current template");
-                                sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_error_dir"));
+                                sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_error_dir"));
                                 FileClear();                                           //this will always clear after the first line. If we continue with this file, it would be all screwed up.
                                 break;
                             }
@@ -220,7 +220,7 @@ namespace DataImporter
                     if (CsvLineAtoms.Count <= maxValue)      //Check if line has enough atoms, with IF the header has less atoms than the maxvalue of template: ERROR
                     {
                         sharedMethods.Logger("ERROR: CSV-line\r\n" + CsvFileLineList[j2] + "\\r\\nin file\r\n" + CsvFilePathList[i] + "\\r\\ndoes not contain the right amount of separators");
-                        sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_error_dir"));
+                        sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_error_dir"));
                         FileClear();                                          //this will always clear after the first line. If we continue with this file, it would be all screwed up.
                             break;
                         }
@@ -237,7 +237,7 @@ namespace DataImporter
                             catch (Exception e)
                             {
                                 sharedMethods.Logger("ERROR: At least one key or value doesn't fit the necessary format in file\r\n" + CsvFilePathList[i] + "\\r\\nline\r\n" + CsvFileLineList[j2] + "\\r\\n" + e);
-                                sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_error_dir"));
+                                sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_error_dir"));
                                 FileClear();
                                 break;
                             }
@@ -245,7 +245,7 @@ namespace DataImporter
                         }
 
                         //after line read correctly, create dictionary
-                        if (ObjectDic.ContainsKey("name") || ObjectDic.ContainsKey("Name") || CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_reverse_lookup_parameter") != "" && ObjectDic.ContainsKey(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_reverse_lookup_parameter")))
+                        if (ObjectDic.ContainsKey("name") || ObjectDic.ContainsKey("Name") || CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_reverse_lookup_parameter") != "" && ObjectDic.ContainsKey(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_reverse_lookup_parameter")))
                         {
                             // A line is kept only if it has "name", "Name" or the configured
                             // reverse lookup key. Otherwise the whole file goes to the error
@@ -256,7 +256,7 @@ namespace DataImporter
                         else
                         {
                             sharedMethods.Logger("ERROR: Line \r\n" + CsvFileLineList[j2] + "\r\nin File\r\n" + Path.GetFileName(CsvFilePathList[i]) + "\r\ndoes not contain the necessary attribute \"name\"");
-                        sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_error_dir"));
+                        sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_error_dir"));
                         FileClear();
                             break;
                         }
@@ -267,8 +267,8 @@ namespace DataImporter
                     }
                     else
                     {
-                        sharedMethods.Logger("ERROR: Line\r\n" + CsvFileLineList[j2] + "\r\nin file " + Path.GetFileName(CsvFilePathList[i]) + " does not contain the right Separator: \"" + CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_csv_separator_char") + "\"");
-                        sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_error_dir"));
+                        sharedMethods.Logger("ERROR: Line\r\n" + CsvFileLineList[j2] + "\r\nin file " + Path.GetFileName(CsvFilePathList[i]) + " does not contain the right Separator: \"" + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_csv_separator_char") + "\"");
+                        sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_error_dir"));
                         FileClear();                                         //this will always clear after the first line. If we continue with this file, it would be all screwed up.
                         break;
                     }
@@ -301,7 +301,7 @@ namespace DataImporter
                 catch (Exception e)
                 {
                     sharedMethods.Logger("ERROR: At least one line of file\r\n" + CsvFilePathList[i] + "\\r\\ncould not be transformed into a tblObject\r\n" + e);
-                    sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_error_dir"));
+                    sharedMethods.FileMove(CsvFilePathList[i], CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_error_dir"));
                 }
 
                     // Per-file state is reset here; csvWorkTemplate is rebuilt from
@@ -325,7 +325,7 @@ namespace DataImporter
 
             // true means csv files are still in the polling folder after this pass; false means
             // none are left.
-            if (Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_polling_dir"), "*.csv").Any())
+            if (Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "*.csv").Any())
             {
                 return true;
             }
@@ -426,7 +426,7 @@ namespace DataImporter
         {
             List<string> returnList = new List<string>();
 
-            string[] parts = _line.Split(CfgParser.GetInstance().GetConfigoptionsAsChar("drabevo_dataimporter_csv_separator_char"));
+            string[] parts = _line.Split(CfgParser.GetInstance().GetConfigoptionsAsChar("gtl_dataimporter_csv_separator_char"));
 
                                     //check if it contains an even amount of textqualifiers: (x%2)
                                     if (_line.Count(x => x == '"') % 2 == 0)
@@ -437,7 +437,7 @@ namespace DataImporter
                                             // The separator is put back only between pieces that
                                             // are joined. An empty field gives "" with an even
                                             // count and is added at once.
-                                            tmpPart += (tmpPart != "" ? Convert.ToString(CfgParser.GetInstance().GetConfigoptionsAsChar("drabevo_dataimporter_csv_separator_char")) : "") + parts[i];
+                                            tmpPart += (tmpPart != "" ? Convert.ToString(CfgParser.GetInstance().GetConfigoptionsAsChar("gtl_dataimporter_csv_separator_char")) : "") + parts[i];
                                             if (tmpPart.Count(x => x == '"') % 2 == 0)     //this ensures that this will only been added and cleared, when it's the last part!
                                             {
                                                 // A field wrapped in quotes loses the outer pair,

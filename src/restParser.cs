@@ -8,8 +8,8 @@ namespace DataImporter
 {
     /// <summary>
     /// Imports Data over the Rest-Api into a local environment
-    /// Config-Switch: "drabevo_dataimporter_rest_query_days" gets the amount of days which limits the queryamount, if its set to 0 and has no value then it will be ignored
-    /// Config-Switch: "drabevo_dataimporter_wc_rest_query" gets the url to import Data from the rest-api
+    /// Config-Switch: "gtl_dataimporter_rest_query_days" gets the amount of days which limits the queryamount, if its set to 0 and has no value then it will be ignored
+    /// Config-Switch: "gtl_dataimporter_wc_rest_query" gets the url to import Data from the rest-api
     /// </summary>
     internal class restParser
     {
@@ -32,7 +32,7 @@ namespace DataImporter
                 /*Check if Ops-Management is set
                  * Value in seconds
                  * */
-                if (string.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_rest_query_int")))
+                if (string.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_int")))
                 {
                     // A blank interval means no widening, so the loop below runs once and filters
                     // the first result.
@@ -42,11 +42,11 @@ namespace DataImporter
                 {
                     try
                     {
-                        queryInt = CfgParser.GetInstance().GetConfigoptionAsInt("drabevo_dataimporter_rest_query_int");
+                        queryInt = CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_rest_query_int");
                     }
                     catch (Exception e)
                     {
-                        sharedMethods.Logger("ERROR: The value of \"drabevo_dataimporter_rest_query_int\" is no proper int value. It is set as " + CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_rest_query_int") + e);
+                        sharedMethods.Logger("ERROR: The value of \"gtl_dataimporter_rest_query_int\" is no proper int value. It is set as " + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_int") + e);
                         // A malformed setting ends the run with false instead of an exception.
                         return false;                        
                     }
@@ -55,7 +55,7 @@ namespace DataImporter
                 /*Check if multiple queries are needed
                  * Value in days
                  * */
-                if (!string.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_rest_query_days")) && CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_rest_query_days").Trim() != "0")
+                if (!string.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_days")) && CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_days").Trim() != "0")
                 {
                     /*
                     * Controls if query amounts are fine
@@ -65,11 +65,11 @@ namespace DataImporter
                     //Let the program get the oldest date of the query
                     try
                     {
-                        queryDays = CfgParser.GetInstance().GetConfigoptionAsInt("drabevo_dataimporter_rest_query_days");
+                        queryDays = CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_rest_query_days");
                     }
                     catch (Exception e)
                     {
-                        sharedMethods.Logger("ERROR: The value of \"drabevo_dataimporter_rest_query_days\" is no proper int value. It is set as " + CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_rest_query_days") + e);
+                        sharedMethods.Logger("ERROR: The value of \"gtl_dataimporter_rest_query_days\" is no proper int value. It is set as " + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_days") + e);
                         return false;
                     }
 
@@ -182,19 +182,19 @@ namespace DataImporter
                                     // date is older than today minus queryDays. The list is
                                     // cleared so that only the dates of the widest query get
                                     // filtered below.
-                                    queryInt = queryInt + CfgParser.GetInstance().GetConfigoptionAsInt("drabevo_dataimporter_rest_query_int");
+                                    queryInt = queryInt + CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_rest_query_int");
                                     answerArray.Clear();
                                     continue;
                                 }
                                 catch (Exception e)
                                 {
-                                    sharedMethods.Logger("ERROR: Your interval at \"drabevo_dataimporter_rest_query_int\" is probably set to big" + e);
+                                    sharedMethods.Logger("ERROR: Your interval at \"gtl_dataimporter_rest_query_int\" is probably set to big" + e);
                                     return false;
                                 }
                             }
 
                             /*
-                            * Remove Values that are older than the drabevo_dataimporter_rest_query_days-value and are not empty
+                            * Remove Values that are older than the gtl_dataimporter_rest_query_days-value and are not empty
                             * Csv amount isnt lowered
                             */
                             for (int i = answerArray.Count - 1; i >= 0; i--)
@@ -203,8 +203,8 @@ namespace DataImporter
                                 // next one. Only dates are compared, so an item stamped on the
                                 // cutoff day itself is kept. With queryDays 7, anything dated
                                 // eight or more days back is dropped.
-                                if (DateTime.Compare(answerArray[i].Date, DateTime.Now.Date.AddDays(-CfgParser.GetInstance().GetConfigoptionAsInt("drabevo_dataimporter_rest_query_days"))) < 0
-                                    && !string.IsNullOrEmpty(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_rest_query_days")) && CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_rest_query_days") != "0")
+                                if (DateTime.Compare(answerArray[i].Date, DateTime.Now.Date.AddDays(-CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_rest_query_days"))) < 0
+                                    && !string.IsNullOrEmpty(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_days")) && CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_days") != "0")
                                 {
                                     answerArray.Remove(answerArray[i]);
                                 }
@@ -243,7 +243,7 @@ namespace DataImporter
                 {
                     // Overwrites "_wcRest.json" in the polling folder on every run. Nothing is
                     // written when the final result has no items.
-                    File.WriteAllText(Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_polling_dir"), "_wcRest.json"), urlInternalOld);
+                    File.WriteAllText(Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "_wcRest.json"), urlInternalOld);
                 }
                 else
                 {
@@ -251,7 +251,7 @@ namespace DataImporter
                 }
 
                 //Without Windchill-Server Path, becuase it is not needed in Rest-Mode. We already have a File
-                return sharedMethods.JsonXmler(true, CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_wc_rest_xslt").Trim(new char[] { ' ', '\t', '\r', '\n' }));
+                return sharedMethods.JsonXmler(true, CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_rest_xslt").Trim(new char[] { ' ', '\t', '\r', '\n' }));
 
             }
             catch (Exception e)
@@ -274,7 +274,7 @@ namespace DataImporter
             // The integer is appended as text directly to the configured query URL, so that URL
             // must end where the number belongs. Disposing the reader also closes the response
             // stream.
-            using (var sr = new JsonTextReader(new StreamReader(sharedMethods.WebStream(CfgParser.GetInstance().GetConfigoptionAsString("drabevo_dataimporter_wc_rest_query") + urlInt).GetResponseStream())))
+            using (var sr = new JsonTextReader(new StreamReader(sharedMethods.WebStream(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_rest_query") + urlInt).GetResponseStream())))
             {
                 // The response is parsed and written back out as a string, so it can be parsed
                 // again and saved as text.
