@@ -43,7 +43,14 @@ namespace DataImporter
                     HttpWebResponse tmpImg = sharedMethods.WebStream(filesNImgs[1]);
                     if (tmpImg != null)
                     {
-                        thumbs[2] = Image.FromStream(tmpImg.GetResponseStream());
+                        // The image is read into memory and the response closed, so that its
+                        // connection is free for the next request.
+                        using (tmpImg)
+                        {
+                            MemoryStream image = new MemoryStream();
+                            tmpImg.GetResponseStream().CopyTo(image);
+                            thumbs[2] = Image.FromStream(image);
+                        }
                     }
                 }
                 else if (filesNImgs[1].StartsWith(@"\\") || (filesNImgs[1].Length > 1 && filesNImgs[1][1] == ':'))
