@@ -33,6 +33,13 @@ namespace DataImporter
 
             int[] thumbSize = { 40, 100 };
 
+            // The images of the previous call are released, so a failing call leaves none behind
+            // for ThumbSaver.
+            for (int i = 0; i < 3; i++)
+            {
+                thumbs[i]?.Dispose();
+                thumbs[i] = null;
+            }
 
             //Parses img string into image
             try
@@ -52,12 +59,20 @@ namespace DataImporter
                             thumbs[2] = Image.FromStream(image);
                         }
                     }
+                    else
+                    {
+                        // WebStream has logged the failed request.
+                        return false;
+                    }
                 }
                 else if (filesNImgs[1].StartsWith(@"\\") || (filesNImgs[1].Length > 1 && filesNImgs[1][1] == ':'))
                 {
                     // Reached for UNC paths starting with \\ and for drive paths. "C:/img/a.jpg"
-                    // is opened as "C:\img\a.jpg".
-                    thumbs[2] = Image.FromFile(filesNImgs[1].Replace ("/", @"\"));
+                    // is opened as "C:\img\a.jpg". The image is copied, so the file is not held.
+                    using (Image fromFile = Image.FromFile(filesNImgs[1].Replace ("/", @"\")))
+                    {
+                        thumbs[2] = new Bitmap(fromFile);
+                    }
                 }
                 else
                 {
@@ -224,6 +239,7 @@ namespace DataImporter
             catch (Exception ex)
             {
                 sharedMethods.Logger("ERROR: thumbnail " + assembledName + " could not be saved\r\n" + ex);
+                return "";
             }
             // Path.Combine with a single part returns it unchanged, so the result is the bare
             // name, such as "a_1.png".

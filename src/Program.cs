@@ -80,6 +80,7 @@ namespace DataImporter
 			if (String.IsNullOrEmpty(lib_version))
 			{
 				sharedMethods.Logger("ERROR: Could not connect to Database. Please check gtl_dataimporter_db_path in cfg-File");
+				return;
 			}
 			else if (lib_version != verCheck)
 			{
@@ -138,7 +139,12 @@ namespace DataImporter
 						}
 						break;
 					case "-c":
-						// -c takes a key and a value, so i moves past both below.
+						// -c takes a key and a value, so i moves past both below. A key given as the
+						// last argument has no value and is ignored.
+						if (i + 2 >= args.Length)
+						{
+							break;
+						}
 						if (CfgParser.GetInstance().SetConfigoption(args[i + 1].Trim(new char[] { ' ', '\t', '\r', '\n' }), args[i + 2].Trim(new char[] { ' ', '\t', '\r', '\n' }))) //Write to ConfigOptions Dictionary
 						{
 							// Any key containing "password" is masked. Other values are shown as
@@ -179,7 +185,7 @@ namespace DataImporter
 			bool query = false;
 
 			// proccCsv starts true. It is cleared when there are no CSV files or a CSV step
-			// reports failure.
+			// reports failure or throws.
 			bool proccCsv = true;
 
 			// check for all polling-files in polling directory
@@ -207,6 +213,7 @@ namespace DataImporter
 				catch (Exception e)
 				{
 					sharedMethods.Logger(e.ToString());
+					proccCsv = false;
 				}
 			}
 			else

@@ -92,6 +92,8 @@ namespace DataImporter
 
             try
             {
+                // Rules of an earlier call are dropped, so each call reads the rule file afresh.
+                csvStartTemplate.Clear();
                 var lines = File.ReadLines(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_csv_rule_file"));
                 foreach (var line in lines)                     //detect TemplateRules
                 {
@@ -242,6 +244,11 @@ namespace DataImporter
                                 break;
                             }
                             
+                        }
+                        // FileClear above has emptied the line list; the file is already moved.
+                        if (!CsvFileLineList.Any())
+                        {
+                            break;
                         }
 
                         //after line read correctly, create dictionary

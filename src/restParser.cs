@@ -128,7 +128,7 @@ namespace DataImporter
                                       ]
                              * 
                              * */
-                            var findValue = load["attributes"].Select(p => p["thePersistInfo.modifyStamp"]);
+                            var findValue = load["attributes"].Select(p => p.FirstOrDefault(a => (string)a["key"] == "thePersistInfo.modifyStamp")?["value"]);
 
                             foreach (var values in findValue)
                             {
@@ -171,15 +171,17 @@ namespace DataImporter
                             /*Compare query with requested time
                              * Time has to be reached AND Interval must be != 0 
                              * if Interval == 0 then the xlst may not contain date sorting
+                             * Fewer items than requested means the server has no more to give
                              * */
-                            if (DateTime.Compare(modifyDate, DateTime.Now.Date.AddDays(-queryDays)) >= 0 && queryInt != 0)
+                            if (DateTime.Compare(modifyDate, DateTime.Now.Date.AddDays(-queryDays)) >= 0 && queryInt != 0 && jmSpecial["items"].Count() >= queryInt)
                             {
                                 try
                                 {
                                     // Widens the query by one more configured interval, so an
                                     // interval of 100 gives the suffixes 100, 200, 300 on
                                     // successive passes. This goes on until the last collected
-                                    // date is older than today minus queryDays. The list is
+                                    // date is older than today minus queryDays, or the server
+                                    // returned fewer items than were asked for. The list is
                                     // cleared so that only the dates of the widest query get
                                     // filtered below.
                                     queryInt = queryInt + CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_rest_query_int");

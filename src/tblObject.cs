@@ -176,12 +176,13 @@ namespace DataImporter {
             String dStatement = "";
             String statement = "";
             String statement2 = "";
-            
+            SQLiteConnection conn = null;
             
             try {
 
-                // The connection is closed and disposed below only when this method opened it.
-                SQLiteConnection conn = (_connect == null ? new SQLiteConnection("URI=file:" + c.GetConfigoptionAsString("gtl_dataimporter_db_path")) : _connect);
+                // The connection is closed and disposed below only when this method opened it,
+                // on every way out.
+                conn = (_connect == null ? new SQLiteConnection("URI=file:" + c.GetConfigoptionAsString("gtl_dataimporter_db_path")) : _connect);
 
                 if (_connect == null) {
                     conn.Open();
@@ -295,10 +296,10 @@ namespace DataImporter {
 
                             command.Parameters.Clear();
                             command.CommandText = "SELECT MAX(objID) FROM tblobjects";
-                            // MAX(objID)+1 needs at least one row. On an empty table the scalar is
-                            // DBNull, whose text is empty, so int.Parse throws and Save returns
-                            // false.
-                            oID = int.Parse(command.ExecuteScalar().ToString()) + 1;
+                            // On an empty table the scalar is DBNull, and the first object gets
+                            // objID 1.
+                            object maxID = command.ExecuteScalar();
+                            oID = (maxID is DBNull ? 0 : int.Parse(maxID.ToString())) + 1;
                             // statement2 is only used for the log and to force the commit below.
                             // The insert that runs is the parameterised one that follows.
                             statement2 = "INSERT INTO tblobjects (name, objID) VALUES (\"" + Name.Replace("\"", "''") + "\", " + oID.ToString() + ");";
@@ -384,9 +385,9 @@ namespace DataImporter {
                                             SQLiteDataReader freader = fcommand.ExecuteReader();
                                             if (!freader.HasRows) {
                                                 command.CommandText = "SELECT MAX(tID) FROM tbltree";
-                                                // Same rule as objID: the tbltree table must already
-                                                // contain a row, or int.Parse throws.
-                                                int treeID = int.Parse(command.ExecuteScalar().ToString()) + 1;
+                                                // Same rule as objID: an empty tbltree gives tID 1.
+                                                object maxTID = command.ExecuteScalar();
+                                                int treeID = (maxTID is DBNull ? 0 : int.Parse(maxTID.ToString())) + 1;
                                                 sharedMethods.Logger("INSERT INTO tbltree (tID,pID,cID) VALUES(\"" + treeID.ToString().Replace("\"", "''") + "\", \"" + pID.ToString().Replace("\"", "''") + "\",\"" + oID.ToString().Replace("\"", "''") + "\");");
                                                 command.CommandText = "INSERT INTO tbltree (tID,pID,cID) VALUES(\"" + treeID.ToString().Replace("\"", "''") + "\", \"" + pID.ToString().Replace("\"", "''") + "\",\"" + oID.ToString().Replace("\"", "''") + "\");";
                                                 command.ExecuteNonQuery();
@@ -414,11 +415,11 @@ namespace DataImporter {
                         command.Dispose();
                     }
 
-                    // The transaction is committed only if an object row was inserted or an update
-                    // statement ran. Disposing it without a commit rolls back everything done in
-                    // it, including a tree link inserted above.
+                    // The transaction is also committed when no value changed, so that a tree link
+                    // inserted above is kept.
                     if (String.IsNullOrEmpty(statement.Trim()) && String.IsNullOrEmpty(statement2.Trim())) {
                         sharedMethods.Logger("There were no new values for the existing object " + Name);
+                        transaction.Commit();
                         transaction.Dispose();
                     } else {
                         if (!String.IsNullOrEmpty(statement2.Trim())) {
@@ -444,6 +445,10 @@ namespace DataImporter {
             } catch (Exception e) {
                 sharedMethods.Logger("ERROR: Object " + Name + " was not saved to database\r\n" + e);
                 return false;
+            } finally {
+                if (_connect == null) {
+                    conn?.Dispose();
+                }
             }
 
             sharedMethods.Logger("Writing " + Name + " to database successful");
@@ -475,20 +480,21 @@ namespace DataImporter {
         private string ChangeParamDim(List<KeyValuePair<string, string>> pairs, String[] splitDBPairs) {
             // Parse the currently saved Parameters and Dimensions and add them to the lists
             try {
-                // Entries are split at every '=', so only the first two parts are used. Empty-name
+                // Entries are split at the first '=', so a value keeps any further '='. Empty-name
                 // entries, such as the empty piece before a leading ';', are dropped. Example: " W
                 // = 10 " becomes key "W" with value "10".
-                var subArrays = splitDBPairs.Select(subArray => new { subArrayLine = subArray.Split('=') })
+                var subArrays = splitDBPairs.Select(subArray => new { subArrayLine = subArray.Split(new[] { '=' }, 2) })
                     .Where(e => e.subArrayLine[0] != "")
                     .Select(e => new { subArrayLine = e.subArrayLine }); 
 
-                // The query runs lazily here. An entry without '=' or a repeated name throws
-                // inside this loop. Entries added before that point stay in KVP, and the rest are
-                // skipped.
+                // The query runs lazily here. An entry without '=' throws inside this loop.
+                // Entries added before that point stay in KVP, and the rest are skipped. A
+                // repeated name, as the multiple value separator stores it, joins its values
+                // with that separator again.
                 foreach (var subArray in subArrays) {
                     subArray.subArrayLine[1] = subArray.subArrayLine[1].Trim(new[] { ' ', '\t', '\r', '\n' });
                     subArray.subArrayLine[0] = subArray.subArrayLine[0].Trim(new[] { ' ', '\t', '\r', '\n' });
-                    KVP.Add(subArray.subArrayLine[0], subArray.subArrayLine[1]);
+                    KVP[subArray.subArrayLine[0]] = KVP.ContainsKey(subArray.subArrayLine[0]) ? KVP[subArray.subArrayLine[0]] + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_multiple_value_separator") + subArray.subArrayLine[1] : subArray.subArrayLine[1];
                 }
             } catch (Exception e) {
                 sharedMethods.Logger("Linq-Array-Problem" + e);

@@ -11,7 +11,7 @@ namespace DataImporter {
         public bool ZipGetter() {
 
             /* GET File */
-            HttpWebResponse response;
+            HttpWebResponse response = null;
             try {
                 // The download is saved into the polling directory under a ticks-based name, so
                 // ZipParser picks it up below.
@@ -26,9 +26,11 @@ namespace DataImporter {
                     response.Dispose();
                     response.Close();
                 } else {
+                    response.Close();
                     return false;
                 }
             } catch (Exception e) {
+                response?.Close();
                 // Download failures are rethrown to the caller. Unzip failures below are only
                 // logged and end in false.
                 throw new Exception("ERROR: Could not get files from Windchill server\r\n" + e);

@@ -54,6 +54,11 @@ namespace DataImporter {
                 }
                 p++;
             }
+            if (p == o["value"].Count()) {
+                wPresponse.Close();
+                sharedMethods.Logger("ERROR: There is no saved search named " + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wcSearch_name"));
+                return false;
+            }
 
 
 
@@ -103,10 +108,14 @@ namespace DataImporter {
                 }
                 return true;
             } catch (WebException ex) {
-                // The server's error body is logged before the exception is rethrown. Every
-                // failure reaches the caller as a plain Exception holding the original text.
-                string response = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                sharedMethods.Logger("Error Response: " + response);
+                // The server's error body, when there is one, is logged before the exception is
+                // rethrown. Every failure reaches the caller as a plain Exception holding the
+                // original text.
+                if (ex.Response != null) {
+                    using (StreamReader errorReader = new StreamReader(ex.Response.GetResponseStream())) {
+                        sharedMethods.Logger("Error Response: " + errorReader.ReadToEnd());
+                    }
+                }
                 throw new Exception(ex.ToString());
             } catch (Exception ex) {
                 throw new Exception(ex.ToString());

@@ -69,6 +69,37 @@ namespace DataImporter.Tests
 			Assert.True(install.Exists("data/success/second.csv"));
 		}
 
+		[Fact]
+		public void AnEmptyLibraryGetsItsFirstObjectAndTreeLink()
+		{
+			using Install install = new Install();
+			install.Sql("DELETE FROM tblobjects; DELETE FROM tbltree;");
+			install.Write("rule.txt", "name=Number\ntree=Parent\n");
+			install.Write("data/polling/parts.csv", "Number;Parent\nP-1;\nP-2;P-1\n");
+
+			install.Run(CsvSettings);
+
+			Assert.Equal("1|P-1\n2|P-2", install.Sql("SELECT objID, name FROM tblobjects ORDER BY objID"));
+			Assert.Equal("1|1|2", install.Sql("SELECT tID, pID, cID FROM tbltree"));
+		}
+
+		[Fact]
+		public void AFileRejectedAtATemplateColumnIsNotSavedWithAnotherSource()
+		{
+			using Install install = new Install();
+			install.Write("rule.txt", "name=Number\ntitleEN=-1\n");
+			install.Write("data/polling/bad.csv", "Number;Title\nP-1;Bracket\n");
+			install.Write("rule.xslt", "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\"><objects><object><name>X-1</name></object></objects></xsl:template></xsl:stylesheet>");
+			install.Write("data/polling/parts.xml", "<parts/>");
+
+			string output = install.Run(CsvSettings.Concat(new[] { "-c", "gtl_dataimporter_xml_rule_file", "rule.xslt" }).ToArray());
+
+			Assert.Contains("doesn't fit the necessary format", output);
+			Assert.Equal("X-1", install.Sql("SELECT group_concat(name) FROM tblobjects WHERE objID > 1"));
+			Assert.True(install.Exists("data/error/bad.csv"));
+			Assert.True(install.Exists("data/success/parts.xml"));
+		}
+
 		[Theory]
 		[InlineData("name=Number\ntitleEN=Title\n", "P-1;Bracket\nP-2,Plate\n", "does not contain the right Separator")]
 		[InlineData("name=Number\ntitleEN=Title\n", "P-1;Bracket\nP-2;\"Plate\n", "There is an odd number of textqualifieres")]

@@ -11,7 +11,7 @@ namespace DataImporter.Tests
 			using Install install = new Install(Install.DefaultCfg + "gtl_dataimporter_change_parameter = FromMain\ngtl_dataimporter_multiple_value_separator = |\ngtl_dataimporter_wc_login_password = pw-in-main\n");
 			install.Write("extra.cfg", "gtl_dataimporter_change_parameter = FromP\ngtl_dataimporter_log_dir = logs\n");
 
-			string output = install.Run("-p", "extra.cfg", "-c", "gtl_dataimporter_change_parameter", "FromC", "-c", "gtl_dataimporter_no_such_key", "1");
+			string output = install.Run("-p", "extra.cfg", "-c", "gtl_dataimporter_change_parameter", "FromC", "-c", "gtl_dataimporter_no_such_key", "1", "-c", "gtl_dataimporter_write_log");
 
 			string log = install.Log("logs");
 			Assert.Contains("Configuration settings as found in: main.cfg", log);
@@ -48,10 +48,15 @@ namespace DataImporter.Tests
 		[Theory]
 		[InlineData(null, "A path to a database is mandatory!")]
 		[InlineData("2.0", "database version other than 1.9")]
+		[InlineData("", "Could not connect to Database")]
 		public void WithoutTheLibraryDatabaseVersionNothingIsImported(string version, string error)
 		{
 			using Install install = new Install(version == null ? "gtl_dataimporter_sleeptime_int = 0\n" : Install.DefaultCfg);
 			install.Sql("UPDATE tblversion SET version = '" + version + "'");
+			if (version == "")
+			{
+				File.Delete(install.Full("data/library.db"));
+			}
 			install.Write("data/polling/a.csv", "x");
 
 			string output = install.Run();

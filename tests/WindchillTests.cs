@@ -47,6 +47,7 @@ namespace DataImporter.Tests
 		[Theory]
 		[InlineData("", "", "A,B,C,D,E")]
 		[InlineData("7", "1", "A,B")]
+		[InlineData("200", "2", "A,B,C,D,E")]
 		public void RestQueryImportsTheObjectsModifiedWithinTheDays(string days, string interval, string names)
 		{
 			using Install install = new Install();
@@ -108,7 +109,7 @@ namespace DataImporter.Tests
 			using WindchillServer server = new WindchillServer(WindchillServer.SampleData);
 			using Install install = new Install();
 			install.Write("rule.txt", "name=0\nthumbnail=1\n");
-			install.Write("data/polling/parts.csv", "P-9;" + server.Url + "/thumbnails/gearbox.png\n");
+			install.Write("data/polling/parts.csv", "P-9;" + server.Url + "/thumbnails/gearbox.png\nP-8;" + server.Url + "/thumbnails/missing.png\n");
 
 			install.Run(Settings(server, "-c", "gtl_dataimporter_wc_rest_xslt", RestXslt, "-c", "gtl_dataimporter_wcSearch_name", "CAD documents", "-c", "gtl_dataimporter_db_thumbnail_path", "thumbs",
 				"-c", "gtl_dataimporter_csv_rule_file", "rule.txt", "-c", "gtl_dataimporter_csv_header_bool", "0", "-c", "gtl_dataimporter_csv_separator_char", ";"));

@@ -102,17 +102,14 @@ namespace Windchill
 			}
 			else if (path.StartsWith("/servlet/rest/") && (match = Regex.Match(context.Request.RawUrl, @"(\d+)$")).Success)
 			{
-				// The N most recently modified objects, newest first; all of them for N = 0.
+				// The N most recently modified objects, newest first; all of them for N = 0. Each
+				// item's attributes are a list of key/value pairs.
 				int count = int.Parse(match.Groups[1].Value);
 				var newest = objects.OrderByDescending(o => (DateTime)o["ModifyStamp"]).Take(count == 0 ? objects.Count : count);
 				SendJson(context, new JObject(new JProperty("items", new JArray(newest.Select(o =>
-				{
-					JObject attributes = (JObject)o.DeepClone();
-					attributes.Remove("ID");
-					attributes.Remove("ModifyStamp");
-					attributes.Add("thePersistInfo.modifyStamp", o["ModifyStamp"]);
-					return new JObject(new JProperty("ID", o["ID"]), new JProperty("attributes", attributes));
-				})))));
+					new JObject(new JProperty("ID", o["ID"]), new JProperty("attributes", new JArray(((JObject)o).Properties()
+						.Where(p => p.Name != "ID")
+						.Select(p => new JObject(new JProperty("key", p.Name == "ModifyStamp" ? "thePersistInfo.modifyStamp" : p.Name), new JProperty("value", p.Value)))))))))));
 			}
 			else if ((match = Regex.Match(path, @"^/servlet/odata/v1/CADDocumentMgmt/CADDocuments\('([^']*)'\)/Representations$")).Success)
 			{
