@@ -7,7 +7,7 @@ namespace DataImporter
 	internal static class Program
 	{
 		/// <summary>
-		/// Set by CfgParser.GetConfigoptions when a server is configured. FunkCaller checks it
+		/// Set by CfgParser.GetConfigoptions when a server is configured. ImportCaller checks it
 		/// before any server import.
 		/// </summary>
 		public static bool Creds { get; set; }
@@ -52,7 +52,7 @@ namespace DataImporter
 
 			sharedMethods.Logger("\r\n####Final Configuration####\r\n");
 
-			// Besides logging, this decrypts the credentials and sets Creds, which FunkCaller
+			// Besides logging, this decrypts the credentials and sets Creds, which ImportCaller
 			// needs.
 			CfgParser.GetInstance().GetConfigoptions();
 
@@ -99,7 +99,7 @@ namespace DataImporter
 
 			// Choose import Method
 			//----------------------
-			FunkCaller();
+			ImportCaller();
 		}
 
 		/// <summary>
@@ -175,10 +175,10 @@ namespace DataImporter
 		/// <summary>
 		/// Tests Import Parameters and calls them. For each validity an individual call is made
 		/// </summary>
-		private static void FunkCaller()
+		private static void ImportCaller()
 		{
-			// csvCaller records that any source was tried (CSV, XML or server), not only CSV.
-			bool csvCaller = false;
+			// Records that any source was tried: CSV, XML or server.
+			bool anySource = false;
 			bool xmlCaller = false;
 			bool wcCaller = false;
 			bool wcSCaller = false;
@@ -193,18 +193,18 @@ namespace DataImporter
 			//CSV
 			if (Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir") ?? "", "*.csv").Any())
 			{
-				csvCaller = true;
+				anySource = true;
 				sharedMethods.Logger("\r\n##### CSV-Files #####\r\n" + "Found " + Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir") ?? "", "*.csv").Count() + " CSV-File(s) in polling directory.");
-				csvParser cu = new csvParser();
+				csvParser csv = new csvParser();
 
 				try
 				{
-					if (!cu.TestPreReq())
+					if (!csv.TestPreReq())
 					{
 						sharedMethods.Logger("ERROR: Not all necessary ConfigOptions are filled properly");
 						proccCsv = false;
 					}
-					else if (!cu.HandleCsv())
+					else if (!csv.HandleCsv())
 					{
 						sharedMethods.Logger("ERROR: Could not process all CSV-Data");
 						proccCsv = false;
@@ -225,13 +225,13 @@ namespace DataImporter
 			if (Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir") ?? "", "*.xml").Any())
 			{
 				sharedMethods.Logger("\r\n##### User defined XML-Files #####\r\n");
-				csvCaller = true;
+				anySource = true;
 				if (CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_xml_rule_file").Trim(new char[] { ' ', '\t', '\r', '\n' }) != "" && CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_xml_rule_file").Trim(new char[] { ' ', '\t', '\r', '\n' }) != null)
 				{
-					xmlParser aim = new xmlParser();
+					xmlParser xml = new xmlParser();
 					try
 					{
-						xmlCaller = aim.HandleXml(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_xml_rule_file").Trim(new char[] { ' ', '\t', '\r', '\n' }));
+						xmlCaller = xml.HandleXml(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_xml_rule_file").Trim(new char[] { ' ', '\t', '\r', '\n' }));
 						if (!xmlCaller)
 						{
 							sharedMethods.Logger("Could not process user defined XMLs");
@@ -247,7 +247,7 @@ namespace DataImporter
 					sharedMethods.Logger("No XML-Rule-File");
 				}
 			}
-			//MY
+			//JSON
 			if (Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir") ?? "", "*.json").Any())
 			{
 				// JSON files are not imported; each one is moved to the error folder.
@@ -263,9 +263,9 @@ namespace DataImporter
 			if (!string.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_server").Trim(new char[] { ' ', '\t', '\r', '\n' })))
 			{
 				sharedMethods.Logger("\r\n#### Windchill-Files ####\r\n");
-				csvCaller = true;
+				anySource = true;
 				// Without valid credentials, no server call is made.
-				if (Program.Creds)
+				if (Creds)
 				{
 					//WebAPI
 					if (!string.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_webapi_xslt").Trim(new char[] { ' ', '\t', '\r', '\n' })) ||
@@ -275,10 +275,10 @@ namespace DataImporter
 						// when its own XSLT is set.
 						if (!string.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_webapi_xslt").Trim(new char[] { ' ', '\t', '\r', '\n' })))
 						{
-							wcParser sas = new wcParser();
+							wcParser webApi = new wcParser();
 							try
 							{
-								wcCaller = sas.ZipGetter();
+								wcCaller = webApi.ZipGetter();
 								if (!wcCaller)
 								{
 									sharedMethods.Logger("No Files from WindchillWebAPI");
@@ -316,10 +316,10 @@ namespace DataImporter
 							//Query
 							if (!string.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_rest_query").Trim(new char[] { ' ', '\t', '\r', '\n' })))
 							{
-								restParser rueiito = new restParser();
+								restParser restQuery = new restParser();
 								try
 								{
-									query = rueiito.RestGetter();
+									query = restQuery.RestGetter();
 									if (!query)
 									{
 										sharedMethods.Logger("No Files from Windchill RestAPI Query");
@@ -344,11 +344,11 @@ namespace DataImporter
 			}
 
 			//SAVE
-			if (!csvCaller) //not any single caller is true
+			if (!anySource) //not any single caller is true
 			{
 				sharedMethods.Logger("\r\nNOTE: There was no Windchill server defined nor were there any files in a polling directory from other sources. Are you missing some configuration?");
 			}
-			else if ((xmlCaller || wcCaller || wcSCaller || query || proccCsv) == true) //process from multiple-sources 
+			else if (xmlCaller || wcCaller || wcSCaller || query || proccCsv) //process from multiple-sources 
 			{
 				try
 				{
@@ -363,7 +363,7 @@ namespace DataImporter
 				}
 
 			}
-			else // csvCaller is true, but all other are not
+			else // anySource is true, but all other are not
 			{
 				sharedMethods.Logger("\r\nERROR: The chosen data could not be processed properly. Are you missing some configuration?");
 			}
