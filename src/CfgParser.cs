@@ -67,7 +67,7 @@ namespace DataImporter
 		/// </summary>
 		public static CfgParser GetInstance()
 		{
-			return (instanz ??= new CfgParser());
+			return (instance ??= new CfgParser());
 		}
 
 		/// <summary>
@@ -214,10 +214,10 @@ namespace DataImporter
 				{
 					try
 					{
-						// Ascend returns the message first and the key second, and Decrypt takes
+						// SplitKey returns the message first and the key second, and Decrypt takes
 						// them in that order. DePepper then drops the filler characters from the
 						// result.
-						String[] m = Ascend(GetConfigoptionAsString("gtl_dataimporter_wc_login_name_encrypted")); //extracts key and msg
+						String[] m = SplitKey(GetConfigoptionAsString("gtl_dataimporter_wc_login_name_encrypted")); //extracts key and msg
 						ConfigOptions["gtl_dataimporter_wc_login_name"] = DePepper(Decrypt(m[0], m[1])); //decrypt username with key
 					}
 					catch (Exception e)
@@ -239,7 +239,7 @@ namespace DataImporter
 				{
 					try
 					{
-						String[] m = Ascend(GetConfigoptionAsString("gtl_dataimporter_wc_login_password_encrypted")); //extracts key and msg
+						String[] m = SplitKey(GetConfigoptionAsString("gtl_dataimporter_wc_login_password_encrypted")); //extracts key and msg
 						ConfigOptions["gtl_dataimporter_wc_login_password"] = DePepper(Decrypt(m[0], m[1])); //decrypt password with key
 					}
 					catch (Exception e)
@@ -265,14 +265,14 @@ namespace DataImporter
 		/// <summary>
 		/// Method to return message from string with an ascii encripted deleter
 		/// </summary>
-		/// <param name="ver"> Message with encription ending.</param>
+		/// <param name="encrypted"> Message with encription ending.</param>
 		/// <returns>First Element is original msg without key, Second Element is Key</returns>
-		private static string[] Ascend(string ver)
+		private static string[] SplitKey(string encrypted)
 		{
 			// Every character outside letters, digits, '+', '/' and '=' is removed, and each
 			// removal is counted in j.
 			int j = 0;
-			string original = ver;
+			string original = encrypted;
 			for (int i = 0; i < original.Length; i++)
 			{
 				char k = original[i];
@@ -281,27 +281,25 @@ namespace DataImporter
 					// Replace removes all occurrences at once, but j still rises once for each
 					// occurrence in the original. So j ends as the total number of removed
 					// characters.
-					ver = ver.Replace(k.ToString(), "");
+					encrypted = encrypted.Replace(k.ToString(), "");
 					j += 1;
 				}
 			}
-			// Key characters sit at the odd positions below ver2. Example: "aXbYc-" loses '-', so
-			// j = 1 and ver = "aXbYc". Then ver2 = 4, key = "XY" and the message is "abc".
-			int ver2 = ver.Count() - j;
-			string ver3 = "";
+			// Key characters sit at the odd positions below keyEnd. Example: "aXbYc-" loses '-', so
+			// j = 1 and encrypted = "aXbYc". Then keyEnd = 4, key = "XY" and the message is "abc".
+			int keyEnd = encrypted.Count() - j;
+			string message = "";
 			string key = "";
 
-			for (int i = 0; i < ver.Count(); i++)
+			for (int i = 0; i < encrypted.Count(); i++)
 			{
-				if ((i % 2 != 0) && (i < ver2))
-					key += ver[i].ToString();
+				if ((i % 2 != 0) && (i < keyEnd))
+					key += encrypted[i].ToString();
 				else
-					ver3 += ver[i];
+					message += encrypted[i];
 			}
 
-			ver = ver3;
-
-			return new string[] { ver, key };
+			return new string[] { message, key };
 		}
 
 		/// <summary>
@@ -312,14 +310,14 @@ namespace DataImporter
 		private static string DePepper(string enc)
 		{
 			// Only characters at even positions are kept, so "pxaysz" becomes "pas".
-			String _enc_ = "";
+			String message = "";
 			for (int i = 0; i < enc.Count(); i++) // Remove all salts
 			{
 				if (i % 2 == 0)
-					_enc_ += enc[i];
+					message += enc[i];
 			}
 
-			return _enc_;
+			return message;
 		}
 
 		/// <summary>
@@ -535,14 +533,7 @@ namespace DataImporter
 			// previous value.
 			if (!string.IsNullOrWhiteSpace(GetConfigoptionAsString("gtl_dataimporter_wc_server")))
 			{
-				if (WcCredentials())
-				{
-					Program.Creds = true;
-				}
-				else
-				{
-					Program.Creds = false;
-				}
+				Program.Creds = WcCredentials();
 			}
 		}
 
@@ -618,7 +609,7 @@ namespace DataImporter
 			return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
 		}
 
-		private static CfgParser instanz = null;
+		private static CfgParser instance = null;
 		string typeValue = null;
 		/// <summary>
 		/// The constructor replaces this with the folder that contains the executable.

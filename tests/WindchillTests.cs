@@ -62,7 +62,7 @@ namespace DataImporter.Tests
 		}
 
 		/// <summary>
-		/// The settings form of an encrypted login value, the reverse of CfgParser's Ascend, Decrypt and
+		/// The settings form of an encrypted login value, the reverse of CfgParser's SplitKey, Decrypt and
 		/// DePepper: filler after each character, encrypted with a key, the key mixed into the odd places of
 		/// the Base64 text, and as many marker characters as the text is longer than the key.
 		/// </summary>
