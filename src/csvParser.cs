@@ -269,7 +269,7 @@ namespace DataImporter
                         }
 
                         // Thumbnail values are logged as a placeholder, not as full base64 text.
-                        TemplateAusgabe(ObjectDic);                                          //Console output of templates
+                        TemplateOutput(ObjectDic);                                          //Console output of templates
 
                     }
                     else
@@ -373,20 +373,20 @@ namespace DataImporter
         /// to the highest index: {name=2, id=0, price=5} gives 5. An empty template gives 0 and
         /// true.
         /// </summary>
-        private bool MinPositionsTemplate(Dictionary<string, string> maxVal)
+        private bool MinPositionsTemplate(Dictionary<string, string> template)
         {
             //In: csvWorkTemplate
             //out: control if csvWorkTemplate can be used, otherwise sets bool to false
             int tmp;
             maxValue = 0;
-            foreach (string key in maxVal.Keys.ToList())
+            foreach (string key in template.Keys.ToList())
             {
-                if (Int32.TryParse(maxVal[key], out tmp))                   //Check if Template values are valid Integers, if not valuetype is wrong
+                if (Int32.TryParse(template[key], out tmp))                   //Check if Template values are valid Integers, if not valuetype is wrong
                 {
                     if (maxValue < tmp)
                     {
                         maxValue = tmp;
-                    }                                               //maxVal = atom doesn't start from zero
+                    }                                               //maxValue = atom doesn't start from zero
                 }
                 else
                 {
@@ -396,7 +396,7 @@ namespace DataImporter
             return true;
         }
 
-        private void TemplateAusgabe(Dictionary<string, string> returnTemplate)                         //Template Outprint for Logger
+        private void TemplateOutput(Dictionary<string, string> returnTemplate)                         //Template Outprint for Logger
         {
             foreach (string key in returnTemplate.Keys)                      //for each csvTemplate row
             {
