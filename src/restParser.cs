@@ -24,10 +24,10 @@ namespace DataImporter
         {
             try
             {
-                JObject jmSpecial = new JObject();
+                JObject queryResult = new JObject();
                 int queryInt;
                 int queryDays;
-                string urlInternalOld = "";
+                string resultJson = "";
 
                 /*Check if Ops-Management is set
                  * Value in seconds
@@ -60,7 +60,7 @@ namespace DataImporter
                     /*
                     * Controls if query amounts are fine
                     * */
-                    bool imExGood = true;
+                    bool widening = true;
 
                     //Let the program get the oldest date of the query
                     try
@@ -74,26 +74,26 @@ namespace DataImporter
                     }
 
                     //Store amount in until first query is ready and Datevalues will be filled in here
-                    List<DateTime> answerArray = new List<DateTime>();
+                    List<DateTime> modifyDates = new List<DateTime>();
 
 
                     /*
                      * As long as there will be rest-values in Windchill, the program will query asky for more data.
                      * */
-                    while (imExGood)
+                    while (widening)
                     {
                         // On the first pass the suffix is the configured interval, or 0 when that
                         // option is blank.
-                        urlInternalOld = Serializer(queryInt);
+                        resultJson = GetQueryResult(queryInt);
                         //Loads the Json-File
-                        jmSpecial = JObject.Parse(urlInternalOld ?? "");
+                        queryResult = JObject.Parse(resultJson ?? "");
 
                         /*
                          * Checks if the query returned Datasets
                          * */
-                        if (jmSpecial["items"].Count() != 0)
+                        if (queryResult["items"].Count() != 0)
                         {
-                            var load = jmSpecial["items"].Children();
+                            var load = queryResult["items"].Children();
 
                             /*
                              * Returns all attributes but only the "thePersistInfo.modifyStamp"-attribute
@@ -140,7 +140,7 @@ namespace DataImporter
                                     if (!string.IsNullOrWhiteSpace(param))
                                     {
                                         //Converts String from Find-Result to DateTime-Value
-                                        answerArray.Add(DateTime.Parse(param));
+                                        modifyDates.Add(DateTime.Parse(param));
                                     }
                                     else
                                     {
@@ -155,7 +155,7 @@ namespace DataImporter
                             }
 
                             //First object has to have the attributevalue "thePersistInfo.modifyStamp"
-                            if (!answerArray.Any())
+                            if (!modifyDates.Any())
                             {
                                 // Reached when items exist but none of them gave a usable date.
                                 sharedMethods.Logger("The imported objects from Windchill lack the value \"thePersistentInfo.modifyStamp\"");
@@ -166,14 +166,14 @@ namespace DataImporter
                              * until the newest date is bigger than (Now - queryDays)
                              * */
                             //gets newest date
-                            DateTime modifyDate = answerArray[answerArray.Count - 1].Date;
+                            DateTime modifyDate = modifyDates[modifyDates.Count - 1].Date;
                             
                             /*Compare query with requested time
                              * Time has to be reached AND Interval must be != 0 
                              * if Interval == 0 then the xlst may not contain date sorting
                              * Fewer items than requested means the server has no more to give
                              * */
-                            if (DateTime.Compare(modifyDate, DateTime.Now.Date.AddDays(-queryDays)) >= 0 && queryInt != 0 && jmSpecial["items"].Count() >= queryInt)
+                            if (DateTime.Compare(modifyDate, DateTime.Now.Date.AddDays(-queryDays)) >= 0 && queryInt != 0 && queryResult["items"].Count() >= queryInt)
                             {
                                 try
                                 {
@@ -185,7 +185,7 @@ namespace DataImporter
                                     // cleared so that only the dates of the widest query get
                                     // filtered below.
                                     queryInt = queryInt + CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_rest_query_int");
-                                    answerArray.Clear();
+                                    modifyDates.Clear();
                                     continue;
                                 }
                                 catch (Exception e)
@@ -199,25 +199,25 @@ namespace DataImporter
                             * Remove Values that are older than the gtl_dataimporter_rest_query_days-value and are not empty
                             * Csv amount isnt lowered
                             */
-                            for (int i = answerArray.Count - 1; i >= 0; i--)
+                            for (int i = modifyDates.Count - 1; i >= 0; i--)
                             {
                                 // Walking backwards lets entries be removed without skipping the
                                 // next one. Only dates are compared, so an item stamped on the
                                 // cutoff day itself is kept. With queryDays 7, anything dated
                                 // eight or more days back is dropped.
-                                if (DateTime.Compare(answerArray[i].Date, DateTime.Now.Date.AddDays(-CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_rest_query_days"))) < 0
+                                if (DateTime.Compare(modifyDates[i].Date, DateTime.Now.Date.AddDays(-CfgParser.GetInstance().GetConfigoptionAsInt("gtl_dataimporter_rest_query_days"))) < 0
                                     && !string.IsNullOrEmpty(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_days")) && CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_rest_query_days") != "0")
                                 {
-                                    answerArray.Remove(answerArray[i]);
+                                    modifyDates.Remove(modifyDates[i]);
                                 }
                             }
-                            if (answerArray.Any())
+                            if (modifyDates.Any())
                             {
                                 // The number of dates kept becomes the suffix of one final
                                 // request. For example, 250 of 300 fetched items within range
                                 // gives a request ending in 250. Its result replaces the earlier
                                 // one and is what gets saved.
-                                urlInternalOld = Serializer(answerArray.Count);
+                                resultJson = GetQueryResult(modifyDates.Count);
                             }
                             else
                             {
@@ -225,7 +225,7 @@ namespace DataImporter
                             }
                             // Ends the loop. Every other path through it either continues with a
                             // wider query or returns.
-                            imExGood = false;
+                            widening = false;
                         }
                         else
                         {
@@ -236,16 +236,16 @@ namespace DataImporter
                 else
                 {
                     // Without a day limit, a single request is sent with 0 appended to the URL.
-                    urlInternalOld = Serializer(0);
+                    resultJson = GetQueryResult(0);
                 }
 
-                jmSpecial = JObject.Parse(urlInternalOld ?? "");
+                queryResult = JObject.Parse(resultJson ?? "");
 
-                if (jmSpecial["items"].Count() != 0)
+                if (queryResult["items"].Count() != 0)
                 {
                     // Overwrites "_wcRest.json" in the polling folder on every run. Nothing is
                     // written when the final result has no items.
-                    File.WriteAllText(Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "_wcRest.json"), urlInternalOld);
+                    File.WriteAllText(Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "_wcRest.json"), resultJson);
                 }
                 else
                 {
@@ -269,7 +269,7 @@ namespace DataImporter
         /// Gets the query result from a rest-query and returns it as a string, to store it in a file.
         /// </summary>
         /// <returns>Query Result (Json-Object) as string</returns>
-        private string Serializer(int urlInt)
+        private string GetQueryResult(int urlInt)
         {
             var serializer = new JsonSerializer();
             var values = "";
