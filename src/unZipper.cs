@@ -14,8 +14,8 @@ namespace DataImporter {
 
             // Each archive in the polling directory is extracted into its own
             // "_<ticks>_zipContent" folder, so repeated runs do not collide.
-            string[] source_dir = Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "*.zip");
-            foreach (String zippath in source_dir) {
+            string[] zipFiles = Directory.GetFiles(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "*.zip");
+            foreach (String zippath in zipFiles) {
                 //Extract the zip file
                 try {
                     using (ZipArchive archive = ZipFile.Open(zippath, ZipArchiveMode.Update)) {

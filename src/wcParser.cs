@@ -23,7 +23,6 @@ namespace DataImporter {
                         response.GetResponseStream().CopyTo(fileStream);
                     }
 
-                    response.Dispose();
                     response.Close();
                 } else {
                     response.Close();
@@ -38,11 +37,11 @@ namespace DataImporter {
 
 
             /* Unzip */
-            unZipper unzipp = new unZipper();
+            unZipper unzipper = new unZipper();
             bool success = false;
 
             try {
-                success = unzipp.ZipParser();
+                success = unzipper.ZipParser();
             } catch (Exception e) {
                 sharedMethods.Logger("ERROR: Failed to unzip file from Windchill\r\n" + e);
             }

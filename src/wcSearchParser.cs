@@ -15,14 +15,14 @@ namespace DataImporter {
         public bool SaveSearch() {
 
             string wcServer = CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_server");
-            int skipper = 0;
+            int skipToken = 0;
             string oDataID;
             string jsonString;
 
             string keyword = CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_keyword");
 
             int i = 0;
-            bool skipping = true;
+            bool morePages = true;
             NetworkCredential wcCredential = new NetworkCredential(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_login_name"), CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_login_password"));
 
             JsonSerializer serializer = new JsonSerializer();
@@ -30,16 +30,16 @@ namespace DataImporter {
             // The first request looks up the saved query by its configured name to get its ID for
             // the paged search URL.
             string requestUri = wcServer + "/servlet/odata/v1/SavedSearch/SavedQueries?%24select=Name,ID&%24count=false&%24filter=Name%20eq%20%27" + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wcSearch_name") + "%27";
-            HttpWebRequest wPrequest = (HttpWebRequest)WebRequest.Create(requestUri);
+            HttpWebRequest searchRequest = (HttpWebRequest)WebRequest.Create(requestUri);
             sharedMethods.Logger("SearchURL: " + requestUri);
-            wPrequest.UseDefaultCredentials = true;
-            wPrequest.PreAuthenticate = true;
+            searchRequest.UseDefaultCredentials = true;
+            searchRequest.PreAuthenticate = true;
             // 900000 ms is 15 minutes, for both this request and each page request.
-            wPrequest.Timeout = 900000;
-            wPrequest.Credentials = wcCredential;
-            HttpWebResponse wPresponse = (HttpWebResponse)wPrequest.GetResponse();
+            searchRequest.Timeout = 900000;
+            searchRequest.Credentials = wcCredential;
+            HttpWebResponse response = (HttpWebResponse)searchRequest.GetResponse();
             sharedMethods.Logger("Search Step 1");
-            using (JsonTextReader reader = new JsonTextReader(new StreamReader(wPresponse.GetResponseStream()))) {
+            using (JsonTextReader reader = new JsonTextReader(new StreamReader(response.GetResponseStream()))) {
                 oDataID = serializer.Deserialize(reader).ToString();
             }
 
@@ -55,37 +55,37 @@ namespace DataImporter {
                 p++;
             }
             if (p == o["value"].Count()) {
-                wPresponse.Close();
+                response.Close();
                 sharedMethods.Logger("ERROR: There is no saved search named " + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wcSearch_name"));
                 return false;
             }
 
 
 
-            wPresponse.Close();
+            response.Close();
             sharedMethods.Logger("SearchID: " + oDataID);
 
-            System.Console.WriteLine("Request WT Server: " + wcServer);
+            Console.WriteLine("Request WT Server: " + wcServer);
 
 
             try {
-                while (skipping) {
+                while (morePages) {
 
                     // Paging steps the skiptoken by 25 for each page, so this assumes the server
                     // returns 25 entries per page.
-                    string tmpRequest = wcServer + "/servlet/odata/" + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_rest_search_version") + "/SavedSearch/SavedQueries('" + oDataID + "')/PTC.SavedSearch.ExecuteSavedSearch(Keyword='" + keyword + "')?$skiptoken=" + string.Format("{0}", skipper) + "&ptc.search.latestversion=true";
+                    string pageRequest = wcServer + "/servlet/odata/" + CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_rest_search_version") + "/SavedSearch/SavedQueries('" + oDataID + "')/PTC.SavedSearch.ExecuteSavedSearch(Keyword='" + keyword + "')?$skiptoken=" + skipToken + "&ptc.search.latestversion=true";
 
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(tmpRequest);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(pageRequest);
                     request.UseDefaultCredentials = true;
                     request.PreAuthenticate = true;
                     request.Credentials = wcCredential;
                     request.Timeout = 900000;
                     request.Headers.Add("Accept-Language:en-US");
 
-                    sharedMethods.Logger(tmpRequest);
-                    wPresponse = (HttpWebResponse)request.GetResponse();
+                    sharedMethods.Logger(pageRequest);
+                    response = (HttpWebResponse)request.GetResponse();
 
-                    using (JsonTextReader reader = new JsonTextReader(new StreamReader(wPresponse.GetResponseStream()))) {
+                    using (JsonTextReader reader = new JsonTextReader(new StreamReader(response.GetResponseStream()))) {
                         jsonString = serializer.Deserialize(reader).ToString();
                     }
 
@@ -93,17 +93,17 @@ namespace DataImporter {
 
                     // Each page is saved as _wcRest0.json, _wcRest1.json and so on, and converted
                     // to XML before the next page is requested.
-                    File.WriteAllText(Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "_wcRest" + string.Format("{0}", i) + ".json"), jsonString);
+                    File.WriteAllText(Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_polling_dir"), "_wcRest" + i + ".json"), jsonString);
                     //Parse the json to xml
                     sharedMethods.JsonXmler(true, CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_wc_rest_xslt").Trim(new[] { ' ', '\t', '\r', '\n' }));
                     // The loop continues while the page carries an "@odata.nextLink". The link
                     // itself is not used, only its presence.
                     if (o.ContainsKey("@odata.nextLink")) {
-                        skipping = true;
-                        skipper += 25;
+                        morePages = true;
+                        skipToken += 25;
                         i++;
                     } else {
-                        skipping = false;
+                        morePages = false;
                     }
                 }
                 return true;
