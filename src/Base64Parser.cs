@@ -18,13 +18,13 @@ namespace DataImporter
         /// image. This order matches the img_w40, img_w100 and img folders in ThumbSaver. The array
         /// is static, so every instance shares it.
         /// </summary>
-        static private   Image[]       thumbs     = new Image[3];
+        static private Image[] thumbs = new Image[3];
 
         /// <summary>
         /// Returns false after logging when loading or scaling fails. filesNImgs[0] and
         /// filesNImgs[2] appear only in those log messages.
         /// </summary>
-        public bool StringConverter(       string[]  filesNImgs ) 
+        public bool StringConverter(string[] filesNImgs)
         {
             /*
              * in: (Image_name, image as URL, file path or base64 string, source file) = filesNImgs
@@ -35,7 +35,7 @@ namespace DataImporter
 
             // The images of the previous call are released, so a failing call leaves none behind
             // for ThumbSaver.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < thumbs.Length; i++)
             {
                 thumbs[i]?.Dispose();
                 thumbs[i] = null;
@@ -47,15 +47,15 @@ namespace DataImporter
                 // The "http" prefix covers https addresses as well.
                 if (filesNImgs[1].StartsWith("http"))
                 {
-                    HttpWebResponse tmpImg = sharedMethods.WebStream(filesNImgs[1]);
-                    if (tmpImg != null)
+                    HttpWebResponse response = sharedMethods.WebStream(filesNImgs[1]);
+                    if (response != null)
                     {
                         // The image is read into memory and the response closed, so that its
                         // connection is free for the next request.
-                        using (tmpImg)
+                        using (response)
                         {
                             MemoryStream image = new MemoryStream();
-                            tmpImg.GetResponseStream().CopyTo(image);
+                            response.GetResponseStream().CopyTo(image);
                             thumbs[2] = Image.FromStream(image);
                         }
                     }
@@ -90,7 +90,7 @@ namespace DataImporter
             {
                 // Only indexes 0 and 1 are scaled; the full image at index 2 is kept for the img
                 // folder.
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < thumbSize.Length; i++)
                 {
                     thumbs[i] = ThumbScaler(thumbs[2], thumbSize[i]);
                 }
@@ -140,14 +140,14 @@ namespace DataImporter
             int height = _width;
             int width = _width;
 
-            double round = (double)thumb.Width / (double)thumb.Height;
-            if (round > 1)
+            double ratio = (double)thumb.Width / thumb.Height;
+            if (ratio > 1)
             {
-                height = (int)(height / round);
+                height = (int)(height / ratio);
             }
             else
             {
-                width = (int)(width * round);
+                width = (int)(width * ratio);
             }
             return thumb.GetThumbnailImage(width, height, null, IntPtr.Zero);
         }
@@ -172,14 +172,14 @@ namespace DataImporter
                 };
 
                 //Make sure directories exist
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < dirs.Length; i++)
                 {
-                    string tmpRestore = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[i]);
-                    if (!Directory.Exists(tmpRestore))
+                    string dir = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[i]);
+                    if (!Directory.Exists(dir))
                     {
                         try
                         {
-                            Directory.CreateDirectory(tmpRestore);
+                            Directory.CreateDirectory(dir);
                         }
                         catch (Exception ex)
                         {
@@ -210,17 +210,17 @@ namespace DataImporter
                     assembledName = _imgName + ".png";
                 }
 
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < dirs.Length; i++)
                 {
                     try
                     {
-                        string tmpSave = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[i]);
-                        string targetFile = Path.Combine(tmpSave, assembledName);
+                        string sizeDir = Path.Combine(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path"), dirs[i]);
+                        string targetFile = Path.Combine(sizeDir, assembledName);
                         // _imgName comes from the imported data. A name such as "..\x" resolves
                         // outside the size folder and is refused.
-                        if (!IsInsideDirectory(tmpSave, targetFile))
+                        if (!IsInsideDirectory(sizeDir, targetFile))
                         {
-                            sharedMethods.Logger("ERROR: Thumbnail" + _imgName + " could not be saved, the name leads outside of " + tmpSave + "\r\n");
+                            sharedMethods.Logger("ERROR: Thumbnail" + _imgName + " could not be saved, the name leads outside of " + sizeDir + "\r\n");
                             return "";
                         }
                         // Saved in the order 40, 100, full. Files written before a failing save
@@ -241,9 +241,8 @@ namespace DataImporter
                 sharedMethods.Logger("ERROR: thumbnail " + assembledName + " could not be saved\r\n" + ex);
                 return "";
             }
-            // Path.Combine with a single part returns it unchanged, so the result is the bare
-            // name, such as "a_1.png".
-            return Path.Combine(new [] { assembledName });  //return path to image
+            // The bare name, such as "a_1.png".
+            return assembledName;  //return path to image
         }
 
         private static bool IsInsideDirectory(string dir, string path)
