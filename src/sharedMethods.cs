@@ -196,7 +196,7 @@ namespace DataImporter
 		/// <summary>
 		/// The upper-cased names of the parameters that the library does not search, read once.
 		/// </summary>
-		public static List<string> DbNoneSearchabeParameter()
+		public static List<string> DbNoneSearchableParameter()
 		{
 			if (noneSearchable == null)
 			{

@@ -193,7 +193,6 @@ namespace DataImporter {
 
                     using (SQLiteCommand command = new SQLiteCommand(conn)) {
                         command.CommandText = "SELECT * FROM tblobjects WHERE name = @name";
-                        command.CommandText = command.CommandText.Trim(new char[] { ' ', '\t' });
                         // Double quotes become two single quotes even though the value is bound as
                         // a parameter. The INSERT below stores names with the same replacement, so
                         // lookups match stored names.
@@ -214,7 +213,6 @@ namespace DataImporter {
                                     // objID comes from the database row and is put straight into
                                     // the SQL text.
                                     fcommand.CommandText = "SELECT * FROM tblparamvalues WHERE objID = \"" + reader["objID"]?.ToString() + "\"";
-                                    fcommand.CommandText = fcommand.CommandText.Trim(new char[] { ' ', '\t' });
 
                                     SQLiteDataReader fReader = fcommand.ExecuteReader();
 
@@ -341,8 +339,6 @@ namespace DataImporter {
                             transaction.Rollback();
                             if (_connect == null) {
                                 conn.Close();
-                            }
-                            if (_connect == null) {
                                 conn.Dispose();
                             }
                             return false;
@@ -357,7 +353,6 @@ namespace DataImporter {
                             if (_tree_changed) {
                                 int pID = -2;
                                 command.CommandText = "SELECT objID FROM tblobjects WHERE name = @tree";
-                                command.CommandText = command.CommandText.Trim(new char[] { ' ', '\t' });
                                 command.Parameters.AddWithValue("@tree", Tree.Replace("\"", "''"));
                                 SQLiteDataReader treereader = command.ExecuteReader();
                                 if (treereader.HasRows) {
@@ -380,7 +375,6 @@ namespace DataImporter {
                                             // Skipping an existing parent/child pair keeps
                                             // repeated imports from adding duplicate links.
                                             fcommand.CommandText = "SELECT * FROM tbltree WHERE pID = \"" + pID.ToString() + "\" AND cID = \"" + oID.ToString() + "\"";
-                                            fcommand.CommandText = fcommand.CommandText.Trim(new char[] { ' ', '\t' });
 
                                             SQLiteDataReader freader = fcommand.ExecuteReader();
                                             if (!freader.HasRows) {
@@ -434,10 +428,8 @@ namespace DataImporter {
                     
                 }
                 
-                if (_connect  == null) {
-                    conn.Close();
-                }
                 if (_connect == null) {
+                    conn.Close();
                     conn.Dispose();
                 }
 
@@ -484,8 +476,7 @@ namespace DataImporter {
                 // entries, such as the empty piece before a leading ';', are dropped. Example: " W
                 // = 10 " becomes key "W" with value "10".
                 var subArrays = splitDBPairs.Select(subArray => new { subArrayLine = subArray.Split(new[] { '=' }, 2) })
-                    .Where(e => e.subArrayLine[0] != "")
-                    .Select(e => new { subArrayLine = e.subArrayLine }); 
+                    .Where(e => e.subArrayLine[0] != "");
 
                 // The query runs lazily here. An entry without '=' throws inside this loop.
                 // Entries added before that point stay in KVP, and the rest are skipped. A
@@ -532,12 +523,12 @@ namespace DataImporter {
                 splitChar[i] = CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_multiple_value_separator")[i];
             }
 
-            List<String> dbNoneSearchabeParameter = sharedMethods.DbNoneSearchabeParameter();
+            List<String> dbNoneSearchableParameter = sharedMethods.DbNoneSearchableParameter();
 
             foreach (KeyValuePair<string, string> element in KVP) {
                 // Excluded keys are matched against the upper-cased key and are left out of the
                 // statement string.
-                if (dbNoneSearchabeParameter.Contains(element.Key.ToUpper())) {
+                if (dbNoneSearchableParameter.Contains(element.Key.ToUpper())) {
                     continue;
                 }
                 if (!String.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_multiple_value_separator")) 
@@ -619,7 +610,7 @@ namespace DataImporter {
                             // array of at least three non-empty entries.
                             if (!String.IsNullOrWhiteSpace(CfgParser.GetInstance().GetConfigoptionAsString("gtl_dataimporter_db_thumbnail_path")) && Thumbnail != null && !String.IsNullOrEmpty(Thumbnail[0]) && !String.IsNullOrEmpty(Thumbnail[1]) && !String.IsNullOrEmpty(Thumbnail[2])) {
                                 sharedMethods.Logger("## Creating thumbnail ##");
-                                Base64Parser bP = new Base64Parser();
+                                Base64Parser base64Parser = new Base64Parser();
                                 
                                 // An "OR:" reference is swapped for the thumbnail URL returned by
                                 // the OData Representations call. Its colons are sent as %3A.
@@ -656,8 +647,8 @@ namespace DataImporter {
                                 }
                                
                                 
-                                bP.StringConverter(Thumbnail);
-                                string imagePath = bP.ThumbSaver(Thumbnail[0]);
+                                base64Parser.StringConverter(Thumbnail);
+                                string imagePath = base64Parser.ThumbSaver(Thumbnail[0]);
 
                                 if (imagePath != "") {
                                     // The Image setter marks the image as changed, so the
